@@ -23,7 +23,7 @@ namespace Shared
 
         public static void OfficeChecker()
         {
-            Type officeType = Type.GetTypeFromProgID("Excel.Application");
+            RegistryKey officeType = Registry.ClassesRoot.OpenSubKey(@"Excel.Application\CLSID");
 
             if (officeType == null)
             {
@@ -33,7 +33,7 @@ namespace Shared
         }
         public static void DotNetChecker()
         {
-            using (RegistryKey ndpKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").
+            using (RegistryKey ndpKey = Registry.LocalMachine.
                 OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
             {
                 foreach (string versionKeyName in ndpKey.GetSubKeyNames())
