@@ -122,7 +122,7 @@ namespace Shared
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
         static public void AddPermissions(string sharedFolderName, string domain, string userName)

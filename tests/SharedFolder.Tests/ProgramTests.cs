@@ -69,7 +69,7 @@ namespace SharedFolder.Tests
         public void SharingKeepsTheFirstPathAndGrantsOnlyRecordedShares()
         {
             Program.ShareFolder("/first/Zip'Doc", "Zip'Doc", "first");
-            Program.ShareFolder("/second/Zip'Doc", "Zip'Doc", "second");
+            Assert.Throws<Exception>(() => Program.ShareFolder("/second/Zip'Doc", "Zip'Doc", "second"));
             string securityBefore = SecurityValues();
             Program.AddPermissions("NoSuchShare", Environment.MachineName, "Everyone");
             Assert.Equal(securityBefore, SecurityValues());
