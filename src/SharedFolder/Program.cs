@@ -39,7 +39,7 @@ namespace Shared
                 foreach (string versionKeyName in ndpKey.GetSubKeyNames())
                 {
 
-                    if (versionKeyName.StartsWith(""))
+                    if (versionKeyName.StartsWith("v"))
                     {
                         RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
                         string version = (string)versionKey.GetValue("Version", "");

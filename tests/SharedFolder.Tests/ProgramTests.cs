@@ -43,23 +43,18 @@ namespace SharedFolder.Tests
         }
 
         [Fact]
-        public void OfficeCheckerShowsTheMessageOnlyWithoutExcel()
+        public void ChecksShowTheirMessagesOnlyWhenSomethingIsMissing()
         {
             Registry.ClassesRoot.DeleteSubKeyTree("Excel.Application", false);
-            Thread checker = new Thread(Program.OfficeChecker);
-            checker.Start();
-            Form box = null;
-            for (int i = 0; i < 200 && box == null; i++)
-            {
-                Thread.Sleep(50);
-                box = Application.OpenForms.Cast<Form>().FirstOrDefault();
-            }
-            Assert.NotNull(box);
-            box.Invoke(new Action(box.Close));
-            Assert.True(checker.Join(10000));
+            CloseTheMessageOf(new Thread(Program.OfficeChecker));
+            RegistryKey ndp = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP");
+            ndp.CreateSubKey(@"CDF\v4.0");
+            Console.SetIn(new StringReader(Environment.NewLine));
+            CloseTheMessageOf(new Thread(Program.DotNetChecker));
+            ndp.DeleteSubKeyTree("CDF");
 
             Registry.ClassesRoot.CreateSubKey(@"Excel.Application\CLSID");
-            checker = new Thread(Program.OfficeChecker);
+            Thread checker = new Thread(Program.OfficeChecker);
             checker.Start();
             Assert.True(checker.Join(10000));
             Assert.Empty(Application.OpenForms);
@@ -79,6 +74,20 @@ namespace SharedFolder.Tests
             RegistryKey shares = Registry.LocalMachine.OpenSubKey(SharesKey);
             Assert.Equal("Path=/first/Zip'Doc", ((string[])shares.GetValue("Zip'Doc"))[0]);
             Assert.Equal("D:(A;;FA;;;WD)", shares.OpenSubKey("Security").GetValue("Zip'Doc"));
+        }
+
+        private static void CloseTheMessageOf(Thread checker)
+        {
+            checker.Start();
+            Form box = null;
+            for (int i = 0; i < 200 && box == null; i++)
+            {
+                Thread.Sleep(50);
+                box = Application.OpenForms.Cast<Form>().FirstOrDefault();
+            }
+            Assert.NotNull(box);
+            box.Invoke(new Action(box.Close));
+            Assert.True(checker.Join(10000));
         }
 
         private static string SecurityValues()
