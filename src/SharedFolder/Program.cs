@@ -15,17 +15,17 @@ namespace Shared
         static void Main(string[] args)
         {
             var path = @"C:\Program Files\ZIPPYDOC\ZIPPYDOC For Excel\";
-            var path2 = Path.Combine(path, "ZippyDoc");
+            var folderPath = Path.Combine(path, "ZippyDoc");
             DotNetChecker();
              OfficeChecker();
-            CreateShareFolder(path2, "ZippyDoc", "This is a share folder.");
+            CreateShareFolder(folderPath, "ZippyDoc", "This is a share folder.");
          }
 
         public static void OfficeChecker()
         {
-            RegistryKey officeType = Registry.ClassesRoot.OpenSubKey(@"Excel.Application\CLSID");
+            RegistryKey officeKey = Registry.ClassesRoot.OpenSubKey(@"Excel.Application\CLSID");
 
-            if (officeType == null)
+            if (officeKey == null)
             {
                 MessageBox.Show("You don't have a MicroSoft Office Installed. Install the latest version of MicroSoft Office...!");
             }
@@ -64,12 +64,12 @@ namespace Shared
 
         }
 
-        private static void CreateShareFolder(string path2, string sharedname, string Discription)
+        private static void CreateShareFolder(string folderPath, string sharedname, string description)
         {
             var assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         
             Console.WriteLine(assemblyPath);
-            ShareFolder(path2, sharedname, Discription);
+            ShareFolder(folderPath, sharedname, description);
             string machineName = Environment.MachineName;
             Console.WriteLine(machineName);
             try
@@ -174,10 +174,10 @@ namespace Shared
 
             // Create a Trustee object with SID of user as input
 
-            ManagementObject trusteeForAccesControlEntry = CreateTrustee(domain, userName, securityIdentifierOfUser);
+            ManagementObject trusteeForAccessControlEntry = CreateTrustee(domain, userName, securityIdentifierOfUser);
 
             // Create an ACE using Trustee as input. This ACE grants the user full control of the share - ACCESS_ALLOWED_ACE_TYPE and AceFlags is false
-            ManagementObject accessControlEntry = CreateAccessControlEntry(trusteeForAccesControlEntry, false);
+            ManagementObject accessControlEntry = CreateAccessControlEntry(trusteeForAccessControlEntry, false);
 
             // Filling existing ACEs or an empty ACE
             dacl[numberOfExistingACEs] = accessControlEntry;
