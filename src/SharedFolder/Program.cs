@@ -87,10 +87,6 @@ namespace Shared
 
         public static void ShareFolder(string FolderPath, string ShareName, string Description)
         {
-            string DirPath = FolderPath;
-            string ShrName = ShareName;
-            string ShrDescription = Description;
-
             try
             {
                 ManagementClass sharefolderClass = new ManagementClass("Win32_Share");
@@ -100,9 +96,9 @@ namespace Shared
 
                 // Fill in input parameters
 
-                inParams["Description"] = ShrDescription;
-                inParams["Name"] = ShrName;
-                inParams["Path"] = DirPath;
+                inParams["Description"] = Description;
+                inParams["Name"] = ShareName;
+                inParams["Path"] = FolderPath;
                 inParams["Type"] = 0x0; // Disk Drive
                 // Null for unlimited users
                 // Limit the number of simultaneous users of this data. If you set this to 10, then only 10 users can access this folder at one time.
@@ -188,7 +184,7 @@ namespace Shared
             // Set modified Sec Descriptor in Security Setting Object
             ManagementBaseObject methodParameters = sharedFolderSecuritySettings.GetMethodParameters("SetSecurityDescriptor");
             methodParameters["Descriptor"] = sd;
-            ManagementBaseObject setSDResult = sharedFolderSecuritySettings.InvokeMethod("SetSecurityDescriptor", methodParameters, null);
+            sharedFolderSecuritySettings.InvokeMethod("SetSecurityDescriptor", methodParameters, null);
         }
         private static string EscapeWql(string value)
         {
