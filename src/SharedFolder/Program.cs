@@ -91,7 +91,7 @@ namespace Shared
             {
                 ManagementClass sharefolderClass = new ManagementClass("Win32_Share");
 
-                // Get the parameters for the Create direction behavior for sharing a folder
+                // Get the parameters for the Create method for sharing a folder
                 ManagementBaseObject inParams = sharefolderClass.GetMethodParameters("Create");
 
                 // Fill in input parameters
